@@ -215,13 +215,13 @@ namespace RenvaBex
                 // terminator and the value, matching what the constructor parses.
                 for (int i = 0; i < _Items.Count; i++)
                 {
-                    byte[] valueLengthBytes = ByteConverter.GetBytes((uint)this._Items[i].Value.Length);
+                    byte[] valueLengthBytes = ByteConverter.GetBytes((uint)this._Items.GetAt(i).Value.Value.Length);
                     ms.Write(valueLengthBytes, 0, valueLengthBytes.Length);
-                    ms.Write(this._Items[i].Flags, 0, this._Items[i].Flags.Length);
-                    byte[] keyBytes = Encoding.UTF8.GetBytes(this._Items[i].Key);
+                    ms.Write(this._Items.GetAt(i).Value.Flags, 0, this._Items.GetAt(i).Value.Flags.Length);
+                    byte[] keyBytes = Encoding.UTF8.GetBytes(this._Items.GetAt(i).Value.Key);
                     ms.Write(keyBytes, 0, keyBytes.Length);
                     ms.WriteByte((byte)0);
-                    ms.Write(this._Items[i].Value, 0, this._Items[i].Value.Length);
+                    ms.Write(this._Items.GetAt(i).Value.Value, 0, this._Items.GetAt(i).Value.Value.Length);
                 }
                 // The size covers the items plus the footer; for example, 100 bytes of items give
                 // 132.
