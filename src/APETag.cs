@@ -197,7 +197,7 @@ namespace RenvaBex
                     }
                     i.Value = new byte[valueLength];
                     ms.Read(i.Value, 0, valueLength);
-                    _Items.Add(i.Key, i);
+                    _Items[i.Key] = i;
                 }
             }
         }

@@ -103,6 +103,15 @@ namespace RenvaBex.Tests
             Assert.Equal(1, tag.ValuesCount);
         }
 
+        [Fact]
+        public void RepeatedKeyReplacesItsValueKeepingOtherItems()
+        {
+            APETag tag = new APETag([.. Block(3, 0x80), .. Item("Title", "Hi"), .. Item("Title", "Yo"), .. Item("Artist", "Bo")], false);
+            Assert.Equal("Yo", tag.Title);
+            Assert.Equal("Bo", tag.Artist);
+            Assert.Equal(2, tag.ValuesCount);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
