@@ -187,7 +187,7 @@ namespace RenvaBex
                     while ((c = ms.ReadByte()) > 0)
                     {
                         i.Key += (char)c;
-                    };
+                    }
                     int valueLength = ByteConverter.ToInt(valueLengthBytes, 0);
                     // A negative or too-large length means the data is damaged, so parsing stops
                     // and keeps the items read so far.
@@ -220,7 +220,7 @@ namespace RenvaBex
                     ms.Write(this._Items.GetAt(i).Value.Flags, 0, this._Items.GetAt(i).Value.Flags.Length);
                     byte[] keyBytes = Encoding.UTF8.GetBytes(this._Items.GetAt(i).Value.Key);
                     ms.Write(keyBytes, 0, keyBytes.Length);
-                    ms.WriteByte((byte)0);
+                    ms.WriteByte(0);
                     ms.Write(this._Items.GetAt(i).Value.Value, 0, this._Items.GetAt(i).Value.Value.Length);
                 }
                 // The size covers the items plus the footer; for example, 100 bytes of items give
