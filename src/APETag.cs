@@ -208,7 +208,6 @@ namespace RenvaBex
         /// </summary>
         public byte[] GetBytes()
         {
-            byte[] hedBytes;
             using (MemoryStream ms = new MemoryStream())
             {
                 // Each item is written as value length, 4 flag bytes, the UTF-8 key, a zero
@@ -237,9 +236,8 @@ namespace RenvaBex
                 ms.Write(tagSizeBytes, 0, tagSizeBytes.Length);
                 ms.Write(itemsCountBytes, 0, itemsCountBytes.Length);
                 ms.Write(flagsBytes, 0, flagsBytes.Length);
-                hedBytes = ms.ToArray();
+                return ms.ToArray();
             }
-            return hedBytes;
         }
     }
 }
