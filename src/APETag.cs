@@ -229,13 +229,13 @@ namespace RenvaBex
                 byte[] itemsCountBytes = ByteConverter.GetBytes((uint)_Items.Count);
                 // These 12 zero bytes fill the flags field and the 8 bytes after it, so the footer
                 // reaches exactly 32 bytes.
-                byte[] flagsBytes = new byte[12];
+                byte[] flagsAndReservedBytes = new byte[12];
                 byte[] preambleBytes = new byte[] { 0x41, 0x50, 0x45, 0x54, 0x41, 0x47, 0x45, 0x58, 0xD0, 0x07, 0x00, 0x00 };
 
                 ms.Write(preambleBytes, 0, preambleBytes.Length);
                 ms.Write(tagSizeBytes, 0, tagSizeBytes.Length);
                 ms.Write(itemsCountBytes, 0, itemsCountBytes.Length);
-                ms.Write(flagsBytes, 0, flagsBytes.Length);
+                ms.Write(flagsAndReservedBytes, 0, flagsAndReservedBytes.Length);
                 return ms.ToArray();
             }
         }
